@@ -9,7 +9,6 @@ using SlimMath;
 using SlimStrings;
 using SlimAtt;
 using SlimInternet;
-using SlimIOFiles;
 using SlimSqlServerConnect;
 using System.Net.Mail;
 

@@ -1,0 +1,6 @@
+namespace SlimStrings
+{
+    public class ClassControlString
+    {
+    }
+}
