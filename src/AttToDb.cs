@@ -50,6 +50,7 @@ namespace SlimAtt
         {
             int DayCount = 0;
             int MaxEnterNum = 0;
+            int WorkerNumber = 0;
 
             try
             {
@@ -58,7 +59,8 @@ namespace SlimAtt
                     + " And WorkerNum=@WorkerNum And cast(CONVERT(varchar(8), WorkDay, 112) AS datetime)=@Day", conn))
                 {
                     Cmd.Parameters.Add("@ProjNum", SqlDbType.Int).Value = ProjNum;
-                    Cmd.Parameters.Add("@WorkerNum", SqlDbType.Int).Value = int.Parse(WorkerNum);
+                    WorkerNumber = int.Parse(WorkerNum);
+                    Cmd.Parameters.Add("@WorkerNum", SqlDbType.Int).Value = WorkerNumber;
                     Cmd.Parameters.Add("@Day", SqlDbType.DateTime).Value = WorkDay.Date;
 
                     conn.Open();
@@ -75,7 +77,7 @@ namespace SlimAtt
                 return false;
             }
 
-            return SaveLogLineToDbInOutMode(ConnStr, ProjNum, int.Parse(WorkerNum), DayCount % 2, WorkDay, MaxEnterNum + 1);
+            return SaveLogLineToDbInOutMode(ConnStr, ProjNum, WorkerNumber, DayCount % 2, WorkDay, MaxEnterNum + 1);
         }
     }
 }

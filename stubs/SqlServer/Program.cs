@@ -60,7 +60,8 @@ public class SqlServerStandIn
                     do
                     {
                         Head = In.ReadBytes(8);
-                        Msg.Write(In.ReadBytes((Head[2] << 8 | Head[3]) - 8), 0, (Head[2] << 8 | Head[3]) - 8);
+                        int BodyLength = (Head[2] << 8 | Head[3]) - 8;
+                        Msg.Write(In.ReadBytes(BodyLength), 0, BodyLength);
                     } while ((Head[1] & 1) == 0);
                     BinaryReader R = new BinaryReader(new MemoryStream(Msg.ToArray()), Encoding.Unicode);
                     MemoryStream Out = new MemoryStream();
