@@ -182,12 +182,12 @@ namespace SlimAtt
                     // saved.
                     int.TryParse(Dr["EnrollNumber"].ToString(), out WorkerNum);
                     // Worker details and routing flags are always read from the source connection,
-                    // even when the punch is saved elsewhere.
-                    WorkerName = CDB.GetOneFieldByCondition(conn, "Workers", "Name", "WorkerNum=" + WorkerNum);
-                    WorkerName = WorkerName + ' ' + CDB.GetOneFieldByCondition(conn, "Workers", "Father", "WorkerNum=" + WorkerNum);
-                    WorkerName = WorkerName + ' ' + CDB.GetOneFieldByCondition(conn, "Workers", "Family", "WorkerNum=" + WorkerNum);
+                    // by the worker key field, even when the punch is saved elsewhere.
+                    WorkerName = CDB.GetOneFieldByCondition(conn, "Workers", "Name", WorkerKeyField + "=" + WorkerNum);
+                    WorkerName = WorkerName + ' ' + CDB.GetOneFieldByCondition(conn, "Workers", "Father", WorkerKeyField + "=" + WorkerNum);
+                    WorkerName = WorkerName + ' ' + CDB.GetOneFieldByCondition(conn, "Workers", "Family", WorkerKeyField + "=" + WorkerNum);
 
-                    Tmps = CDB.GetOneFieldByCondition(conn, "Workers", "SaveAttToAnotherDB", "WorkerNum=" + WorkerNum);
+                    Tmps = CDB.GetOneFieldByCondition(conn, "Workers", "SaveAttToAnotherDB", WorkerKeyField + "=" + WorkerNum);
                     if (Tmps != "")
                     {
                         bool.TryParse(Tmps, out IsDestProject);
@@ -196,7 +196,7 @@ namespace SlimAtt
 
                     if (IsDestProject == true)
                     {
-                        Tmps = CDB.GetOneFieldByCondition(conn, "Workers", "DestAttProjNum", "WorkerNum=" + WorkerNum);
+                        Tmps = CDB.GetOneFieldByCondition(conn, "Workers", "DestAttProjNum", WorkerKeyField + "=" + WorkerNum);
                         if (Tmps != "")
                         {
                             int.TryParse(Tmps, out DestProjNum);
@@ -210,7 +210,7 @@ namespace SlimAtt
 
                     if (IsDestProject == true)
                     {
-                        Tmps = CDB.GetOneFieldByCondition(conn, "Workers", "DestAttDB", "WorkerNum=" + WorkerNum);
+                        Tmps = CDB.GetOneFieldByCondition(conn, "Workers", "DestAttDB", WorkerKeyField + "=" + WorkerNum);
                         if (Tmps != "")
                         {
                             DestDBName = Tmps;
@@ -264,8 +264,8 @@ namespace SlimAtt
                             if (ListWorkers != "")
                             {
                                 // The list is expected as comma-terminated numbers, for example
-                                // "12,40,". Each number needs its trailing comma to match.
-                                if (ListWorkers.Contains(WorkerNum.ToString() + ",") == false) { IsInRange = false; }
+                                // "12,40,". Each number must match a whole entry.
+                                if (("," + ListWorkers).Contains("," + WorkerNum.ToString() + ",") == false) { IsInRange = false; }
                             }
 
                             if (SaveToMonth == true && IsInRange == true)
@@ -549,7 +549,7 @@ namespace SlimAtt
         /// <summary>
         /// SmackBio columns used are: 1 machine, 2 enroll number, 5 verify mode, 6 status, 8 worker
         /// code and 9 date. A non-numeric enroll number is stored as 0, so that row is later
-        /// skipped.
+        /// skipped. A missing file leaves the table empty.
         /// </summary>
         private void ReadLogFileSmackBio(string MyFile, DataTable DT)
         {
@@ -558,6 +558,7 @@ namespace SlimAtt
             DataRow Dr;
             int EnrollNum = 0;
 
+            if (!File.Exists(MyFile)) { return; }
             using (StreamReader reader = new StreamReader(MyFile))
             {
                 int n = 0;

@@ -119,6 +119,7 @@ namespace SlimAtt.Tests
         {
             string[] Lines = new[] { "S", "O", "E", "A", "X" }.Select((Status, i) =>
                 "1\t1\t12\t0\t0\t1\t" + Status + "\t0\t0\t2026-12-01 0" + (i + 1) + ":00:00").ToArray();
+            Assert.Equal("", Sync("Smack", Path.Combine(Dir, "missing.txt"), "SmackBio"));
 
             Assert.Equal("נשמרו (4) שורות מתוך  4 בהצלחה . ", Sync("Smack", WriteFile("smack.txt", Lines), "SmackBio"));
             Assert.Equal(new[] { "5:12 2026-12-01 01:00 #1 0", "5:12 2026-12-01 02:00 #2 0", "5:12 2026-12-01 03:00 #3 1",
@@ -141,7 +142,7 @@ namespace SlimAtt.Tests
         {
             string Log = WriteFile("filter.txt", Zk(12, "2026-12-01 08:00:00", 0), Zk(12, "2026-12-02 08:00:00", 0),
                 Zk(12, "2026-12-03 08:00:00", 0), Zk(12, "2026-12-04 08:00:00", 0), Zk(40, "2026-12-02 09:00:00", 0),
-                Zk(7, "2026-12-02 08:00:00", 0), Zk(12, "2026-11-02 08:00:00", 0));
+                Zk(7, "2026-12-02 08:00:00", 0), Zk(12, "2026-11-02 08:00:00", 0), Zk(2, "2026-12-02 08:00:00", 0));
             AttLogFiles Att = new AttLogFiles(ConnStr("Filter"), "ZkSoftware", "WorkerNum", "Comp");
 
             Assert.Equal(3, Att.SaveAttendanceFromTextFileToDB(Log, "", "none.ini", 5, "12,40,", true, new DateTime(2026, 12, 1),
@@ -178,6 +179,7 @@ namespace SlimAtt.Tests
         public void LocalNumberIsMappedToTheWorkerNumber()
         {
             AddWorker("Local", 112, LocalNum: 7);
+            AddWorker("Local", 7, DestProjNum: 9, DestDB: "LocalOther");
             string Log = WriteFile("local.txt", Zk(7, "2026-12-01 08:00:00", 0), Zk(8, "2026-12-01 08:00:00", 0));
 
             Sync("Local", Log, KeyField: "WorkerLocalNum");
