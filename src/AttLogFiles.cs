@@ -177,6 +177,7 @@ namespace SlimAtt
                     IsDestProject = false;
                     DestDBName = "";
                     InOutName = "";
+                    WorkDay = new DateTime();
 
                     // A failed parse leaves WorkerNum at 0, which later stops the row from being
                     // saved.
@@ -356,7 +357,7 @@ namespace SlimAtt
                         }
 
                     // Every row read gets an email line, including rows that were filtered out or
-                    // failed to parse. When the date fails to parse, TryParse leaves WorkDay at
+                    // failed to parse. When the date is not parsed, WorkDay stays at
                     // DateTime.MinValue.
                     if (SendNewLogsToEmail == true)
                     {
@@ -531,12 +532,12 @@ namespace SlimAtt
                     {
                         MyArr = MyLine.Split('\t');
                         Dr = DT.Rows.Add();
-                        if (MyArr[0] != null) { Dr["EnrollNumber"] = MyArr[0]; }
-                        if (MyArr[1] != null) { Dr["LogDate"] = MyArr[1]; }
-                        if (MyArr[2] != null) { Dr["MachineNum"] = MyArr[2]; }
-                        if (MyArr[3] != null) { Dr["InOutMode"] = MyArr[3]; }
-                        if (MyArr[4] != null) { Dr["VerifyMode"] = MyArr[4]; }
-                        if (MyArr[5] != null) { Dr["WorkerCode"] = MyArr[5]; }
+                        if (MyArr.Length > 0) { Dr["EnrollNumber"] = MyArr[0]; }
+                        if (MyArr.Length > 1) { Dr["LogDate"] = MyArr[1]; }
+                        if (MyArr.Length > 2) { Dr["MachineNum"] = MyArr[2]; }
+                        if (MyArr.Length > 3) { Dr["InOutMode"] = MyArr[3]; }
+                        if (MyArr.Length > 4) { Dr["VerifyMode"] = MyArr[4]; }
+                        if (MyArr.Length > 5) { Dr["WorkerCode"] = MyArr[5]; }
 
                         n++;
                     }
@@ -569,16 +570,16 @@ namespace SlimAtt
                     Dr = DT.Rows.Add();
 
                     EnrollNum = 0;
-                    if (MyArr[2] != null)
+                    if (MyArr.Length > 2)
                     {
                         int.TryParse(MyArr[2].ToString(), out EnrollNum);
                         Dr["EnrollNumber"] = EnrollNum;
                     }
-                    if (MyArr[9] != null) { Dr["LogDate"] = MyArr[9]; }
-                    if (MyArr[1] != null) { Dr["MachineNum"] = MyArr[1]; }
-                    if (MyArr[5] != null) { Dr["VerifyMode"] = MyArr[5]; }
+                    if (MyArr.Length > 9) { Dr["LogDate"] = MyArr[9]; }
+                    if (MyArr.Length > 1) { Dr["MachineNum"] = MyArr[1]; }
+                    if (MyArr.Length > 5) { Dr["VerifyMode"] = MyArr[5]; }
 
-                    if (MyArr[6] != null) 
+                    if (MyArr.Length > 6) 
                     {
                         // Statuses S and O become entries (0), and E and A become exits (1). Any
                         // other status leaves InOutMode blank, so the row is not saved.
@@ -594,7 +595,7 @@ namespace SlimAtt
                                 break;
                         }
                     }
-                    if (MyArr[8] != null) { Dr["WorkerCode"] = MyArr[8]; }
+                    if (MyArr.Length > 8) { Dr["WorkerCode"] = MyArr[8]; }
 
                     n++;
                 }
