@@ -72,23 +72,22 @@ namespace SlimAtt
 
 
         /// <summary>
-        /// Runs a full sync with no worker list and no day window. ExceptionsCount is the total of
+        /// Runs a full sync with no worker list and no day window. TotalCount is the total of
         /// saved and failed rows, so the message reads as, for example, 8 saved out of 10.
         /// </summary>
         public string SaveAttLogFileToDB(string LogFile, string ExceptionsSyncFile
             , string iniSettingsFile, int ProjNum, bool SaveToMonth, DateTime MonthToSave , ProgressBar PB
             , SByte SyncMethod, bool DelFileAfterSync, bool SendNewLogsToEmail)
         {
-            string retStr = "";
             string RetMessage = "";
 
-            int ExceptionsCount = SaveAttendanceFromTextFileToDB(LogFile, ExceptionsSyncFile, iniSettingsFile
+            int TotalCount = SaveAttendanceFromTextFileToDB(LogFile, ExceptionsSyncFile, iniSettingsFile
                 , ProjNum, "", SaveToMonth, MonthToSave , PB ,  SyncMethod , 0 , 0 , DelFileAfterSync , SendNewLogsToEmail);
 
             RetMessage = "";
             if (SavedCount > 0)
             {
-                RetMessage = "נשמרו (" + SavedCount + ") שורות מתוך  " + ExceptionsCount + " בהצלחה . ";
+                RetMessage = "נשמרו (" + SavedCount + ") שורות מתוך  " + TotalCount + " בהצלחה . ";
             }
 
             if (ErrorLines > 0)
@@ -96,9 +95,7 @@ namespace SlimAtt
                 RetMessage = RetMessage + "\r\n שורות שגויות : " + ErrorLines;
             }
 
-
-            retStr = RetMessage;
-            return retStr;
+            return RetMessage;
         }
 
         
@@ -505,7 +502,7 @@ namespace SlimAtt
             string HTMLMessage = MakeHTMLAttLogString(EmailMess.Subject,HtmlLogTable
                 ,LogsCount);
 
-            string RetMessage = SendMail.SendMail(EmailMess, SmtpServer, PortNumber
+            SendMail.SendMail(EmailMess, SmtpServer, PortNumber
                 , EMailAdd, UserName, UserPass, MailToSendTo, "", "", EmailMess.Subject
                 , HTMLMessage, null, RequireSSL);
         }
@@ -572,7 +569,7 @@ namespace SlimAtt
                     EnrollNum = 0;
                     if (MyArr.Length > 2)
                     {
-                        int.TryParse(MyArr[2].ToString(), out EnrollNum);
+                        int.TryParse(MyArr[2], out EnrollNum);
                         Dr["EnrollNumber"] = EnrollNum;
                     }
                     if (MyArr.Length > 9) { Dr["LogDate"] = MyArr[9]; }
@@ -583,7 +580,7 @@ namespace SlimAtt
                     {
                         // Statuses S and O become entries (0), and E and A become exits (1). Any
                         // other status leaves InOutMode blank, so the row is not saved.
-                        switch (MyArr[6].ToString())
+                        switch (MyArr[6])
                         {
                             case "S":
                             case "O":
